@@ -1,0 +1,102 @@
+using System;
+using CTEPDotNetLib;
+using CTEPDotNetLib.Transactions;
+using CTEPDotNetLib.Transactions.Retail;
+using CybeRo;
+using Xunit;
+
+public class AtosWorldLineManagerTests
+{
+    private static AtosWorldLineManager Started(AtosWorldLineManager manager)
+    {
+        manager.StartService();
+        Assert.True(manager.Connect());
+        return manager;
+    }
+
+    [Fact]
+    public void NetworkPortServiceConnectsAndStops()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        Assert.True(manager.IsTerminalConnected());
+        manager.StopService();
+        Assert.False(manager.IsTerminalConnected());
+    }
+
+    [Fact]
+    public void SerialPortServiceConnects()
+    {
+        Started(new AtosWorldLineManager("/dev/ttyS0", 30, 9600)).StopService();
+    }
+
+    [Fact]
+    public void SaleIsApprovedWithAndWithoutDiscretionaryData()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        string reference = "SALE-" + Guid.NewGuid();
+        TransactionResult result = manager.ExecuteSaleTransaction(12.5, reference, null);
+        Assert.True(result.success);
+        Assert.Contains("PURCHASE", result.client_ticket);
+        Assert.Contains("12.50", result.client_ticket);
+        Assert.Contains(reference, result.client_ticket);
+
+        result = manager.ExecuteSaleTransaction(3, reference + "-DATA", "DATA");
+        Assert.True(result.success);
+        Assert.Contains(reference + "-DATA", result.client_ticket);
+        manager.StopService();
+    }
+
+    [Fact]
+    public void RefundTicketSaysRefund()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        TransactionResult result = manager.ExecuteRefundTransaction(5, "REF-2", null);
+        Assert.True(result.success);
+        Assert.StartsWith("REFUND\n5.00\nREF-2", result.client_ticket);
+        manager.StopService();
+    }
+
+    [Fact]
+    public void InvalidAmountOrNoTerminalIsRejectedBeforeSending()
+    {
+        AtosWorldLineManager manager = new AtosWorldLineManager(9000);
+        Assert.Equal("4893", manager.ExecuteSaleTransaction(0, "REF", null).error_code);
+        Assert.Equal("4893", manager.ExecuteRefundTransaction(-1, "REF", null).error_code);
+        TransactionResult result = manager.ExecuteSaleTransaction(5, "REF", null);
+        Assert.False(result.success);
+        Assert.Equal("0000", result.error_code);
+    }
+
+    [Fact]
+    public void ErrorSaleResultGivesIncidentCodeAndDescription()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        manager.OnSaleResult(new SaleResult(new TransactionError(CTEPDotNetLib.Transactions.TransactionResult.ErrorCode.NO_TRANSACTION, "2042", "Carte refusée"), null));
+        TransactionResult result = manager.ExecuteSaleTransaction(5, "REF", null);
+        Assert.False(result.success);
+        Assert.Equal("2042", result.error_code);
+        Assert.Equal("Carte refusée", result.error_message);
+        manager.StopService();
+    }
+
+    [Fact]
+    public void TerminalEventsAreTranslatedToFrench()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        Assert.True(manager.ExecuteSaleTransaction(5, "REF", null).success);
+        Assert.Equal("Carte retirée", manager.getTerminalEvent());
+        ((IServiceNotificationsListener)manager).OnTerminalEvent(new TerminalEvent("9000", "SomethingNew"));
+        Assert.Equal("SomethingNew", manager.getTerminalEvent());
+        manager.StopService();
+    }
+
+    [Fact]
+    public void LastTransactionIsSuccessfulOnlyAfterASale()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        Assert.False(manager.isLastTransactionSuccessful());
+        Assert.True(manager.ExecuteSaleTransaction(5, "REF", null).success);
+        Assert.True(manager.isLastTransactionSuccessful());
+        manager.StopService();
+    }
+}
