@@ -40,6 +40,7 @@ namespace CybeRo
         {
             _debug = debug;
             _service = new Service(port, baudRate, this, this);
+            setSettings();
             _service.setSerialHeartBeatInterval(beatInterval);
         }
 
@@ -50,6 +51,7 @@ namespace CybeRo
         {
             _debug = debug;
             _service = new Service(port, this, this);
+            setSettings();
         }
 
         //Service Methods

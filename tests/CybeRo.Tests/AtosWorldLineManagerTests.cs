@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using CTEPDotNetLib;
 using CTEPDotNetLib.Transactions;
 using CTEPDotNetLib.Transactions.Retail;
@@ -30,19 +31,22 @@ public class AtosWorldLineManagerTests
     }
 
     [Fact]
-    public void SaleIsApprovedWithAndWithoutDiscretionaryData()
+    public void SaleIsApprovedAndLoggedWithAndWithoutDiscretionaryData()
     {
         AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
         string reference = "SALE-" + Guid.NewGuid();
         TransactionResult result = manager.ExecuteSaleTransaction(12.5, reference, null);
         Assert.True(result.success);
         Assert.Contains("PURCHASE", result.client_ticket);
-        Assert.Contains("12.50", result.client_ticket);
+        Assert.Contains("12.50 EUR", result.client_ticket);
         Assert.Contains(reference, result.client_ticket);
+        string log = File.ReadAllText("atos_log.txt");
+        Assert.Contains("PURCHASE 12.50 EUR, merchant text: " + reference + ", card brands: BRAND_2, discretionary data: \n", log.Replace("\r", ""));
+        Assert.Contains("approved, ticket: PURCHASE | 12.50 EUR | " + reference, log);
 
         result = manager.ExecuteSaleTransaction(3, reference + "-DATA", "DATA");
         Assert.True(result.success);
-        Assert.Contains(reference + "-DATA", result.client_ticket);
+        Assert.Contains("merchant text: " + reference + "-DATA, card brands: CBC,BANKCARD_141,VISA_18, discretionary data: DATA", File.ReadAllText("atos_log.txt"));
         manager.StopService();
     }
 
@@ -52,7 +56,7 @@ public class AtosWorldLineManagerTests
         AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
         TransactionResult result = manager.ExecuteRefundTransaction(5, "REF-2", null);
         Assert.True(result.success);
-        Assert.StartsWith("REFUND\n5.00\nREF-2", result.client_ticket);
+        Assert.StartsWith("REFUND\n5.00 EUR\nREF-2", result.client_ticket);
         manager.StopService();
     }
 
