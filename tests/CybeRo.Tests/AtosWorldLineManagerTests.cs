@@ -6,6 +6,7 @@ using CTEPDotNetLib.Transactions.Retail;
 using CybeRo;
 using Xunit;
 
+// One class, so that the tests run one at a time (one of them redirects the console).
 public class AtosWorldLineManagerTests
 {
     private static AtosWorldLineManager Started(AtosWorldLineManager manager)
@@ -102,5 +103,25 @@ public class AtosWorldLineManagerTests
         Assert.True(manager.ExecuteSaleTransaction(5, "REF", null).success);
         Assert.True(manager.isLastTransactionSuccessful());
         manager.StopService();
+    }
+
+    [Fact]
+    public void DebugModeLogsToTheConsole()
+    {
+        TextWriter console = Console.Out;
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000, true));
+            TransactionResult result = manager.ExecuteSaleTransaction(7, "DEBUG-REF", null);
+            manager.StopService();
+            Assert.Contains("Service started", output.ToString());
+            Assert.Contains(result.client_ticket, output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
     }
 }
