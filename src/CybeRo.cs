@@ -191,14 +191,14 @@ namespace CybeRo
             }
 
             // The terminal is looked up again here instead of reusing the one checked above, so a
-            // disconnect in between reaches send.
+            // disconnect in between reaches send. _result is cleared first, so a reply that came in
+            // after an earlier transaction's timeout is not taken for this one's.
+            _result = null;
             transaction.send(getSelectedTerminal(), type, amount);
 
             Stopwatch sw = Stopwatch.StartNew();
             sw.Start();      //to start the stopwatch
-            // Spins until OnSaleResult stores a result. _result is cleared only on this path, so a
-            // callback that arrives after the 50000 ms timeout stays in _result and is returned by
-            // the next transaction at once.
+            // Spins until OnSaleResult stores a result, for at most 50000 ms.
             while (_result == null)
             {
                 // waiting until the response from the transaction

@@ -72,15 +72,43 @@ public class AtosWorldLineManagerTests
         Assert.Equal("0000", result.error_code);
     }
 
+    private static readonly SaleResult Declined = new SaleResult(new TransactionError(CTEPDotNetLib.Transactions.TransactionResult.ErrorCode.NO_TRANSACTION, "2042", "Carte refusée"), null);
+
+    // Declines the sale at the terminal's first event, and holds the simulated approval back until the sale has returned.
+    private class DecliningManager : AtosWorldLineManager, IServiceNotificationsListener
+    {
+        public readonly System.Threading.ManualResetEventSlim Returned = new System.Threading.ManualResetEventSlim();
+
+        public DecliningManager() : base(9000) { }
+
+        void IServiceNotificationsListener.OnTerminalEvent(TerminalEvent terminalEvent)
+        {
+            if (terminalEvent.eventsString() != "TransactionStarted")
+                return;
+            OnSaleResult(Declined);
+            Returned.Wait(5000);
+        }
+    }
+
     [Fact]
     public void ErrorSaleResultGivesIncidentCodeAndDescription()
     {
-        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
-        manager.OnSaleResult(new SaleResult(new TransactionError(CTEPDotNetLib.Transactions.TransactionResult.ErrorCode.NO_TRANSACTION, "2042", "Carte refusée"), null));
+        DecliningManager manager = new DecliningManager();
+        Started(manager);
         TransactionResult result = manager.ExecuteSaleTransaction(5, "REF", null);
+        manager.Returned.Set();
         Assert.False(result.success);
         Assert.Equal("2042", result.error_code);
         Assert.Equal("Carte refusée", result.error_message);
+        manager.StopService();
+    }
+
+    [Fact]
+    public void ReplyLeftFromAnEarlierSaleIsNotReturnedByTheNext()
+    {
+        AtosWorldLineManager manager = Started(new AtosWorldLineManager(9000));
+        manager.OnSaleResult(Declined);
+        Assert.True(manager.ExecuteSaleTransaction(5, "REF", null).success);
         manager.StopService();
     }
 
