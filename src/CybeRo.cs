@@ -209,9 +209,9 @@ namespace CybeRo
                     {
                         // After the timeout, the terminal is asked for its last transaction's
                         // status. The sale is reported as successful when that status has no
-                        // error, and the ticket then comes from the status reply instead of
-                        // OnSaleResult.
-                        if (this.isLastTransactionSuccessful() == true)
+                        // error and its ticket carries this sale's reference (the merchant text),
+                        // and the ticket then comes from the status reply instead of OnSaleResult.
+                        if (this.isLastTransactionSuccessful() == true && (_lastTransactionResult.clientTicket() ?? "").Contains(reference ?? ""))
                         {
                             return new TransactionResult { success = true, client_ticket = _lastTransactionResult.clientTicket() };
                         }
