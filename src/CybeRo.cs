@@ -26,11 +26,11 @@ namespace CybeRo
         private bool _debug = false;
 
 
-        private string connected_terminal_id = null;
+        private volatile string connected_terminal_id = null;
         private string last_terminal_event = "";
         private Service _service = null;
-        private TransactionResult _result = null;
-        private LastTransactionResult _lastTransactionResult = null;
+        private volatile TransactionResult _result = null;
+        private volatile LastTransactionResult _lastTransactionResult = null;
 
         /// <summary>
         /// Serial connection: the port name, baud rate and heartbeat interval are passed to the
@@ -276,11 +276,16 @@ namespace CybeRo
 
             Stopwatch sw = Stopwatch.StartNew();
             sw.Start();      //to start the stopwatch
-            // There is no timeout here: if the status callback never arrives, this loop never
-            // ends.
+            // If the status callback does not arrive within 20000 ms, the last transaction does
+            // not count as successful.
             while (_lastTransactionResult == null)
             {
                 // waiting until the response from the transaction
+                if (sw.ElapsedMilliseconds > 20000)
+                {
+                    sw.Stop();
+                    return false;
+                }
             };
             if (_debug && _lastTransactionResult.error() != null)
                 LogTxt(_lastTransactionResult.error().description());
