@@ -116,7 +116,6 @@ namespace CybeRo
             if (!IsTerminalConnected())
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                sw.Start();      //to start the stopwatch
                 // Busy-waits on the calling thread until OnTerminalConnect sets
                 // connected_terminal_id from the library's callback. The 20000 ms limit is the
                 // only exit when no terminal ever connects.
@@ -196,7 +195,6 @@ namespace CybeRo
             transaction.send(getSelectedTerminal(), type, amount);
 
             Stopwatch sw = Stopwatch.StartNew();
-            sw.Start();      //to start the stopwatch
             // Spins until OnSaleResult stores a result, for at most 50000 ms.
             while (_result == null)
             {
@@ -274,7 +272,6 @@ namespace CybeRo
             CTEPDotNetLib.Transactions.Retail.LastTransactionStatusTransaction.send(getSelectedTerminal(), this.OnLastTransactionStatusResult);
 
             Stopwatch sw = Stopwatch.StartNew();
-            sw.Start();      //to start the stopwatch
             // If the status callback does not arrive within 20000 ms, the last transaction does
             // not count as successful.
             while (_lastTransactionResult == null)
